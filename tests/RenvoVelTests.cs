@@ -170,6 +170,33 @@ namespace GalvaLor.Tests
             Assert.False(_mailer.SendMailWithoutAttachments("a@example.org", "Subject", "Body"));
         }
 
+        [Fact]
+        public void OfficeSignInFailureReturnsOnAThreadWithASynchronizationContext()
+        {
+            bool connected = true;
+            var caller = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                connected = _mailer.ConnectToSmtpServer("smtp.office365.com", 587, 3, "someone@example.org", "");
+            }) { IsBackground = true };
+            caller.Start();
+
+            Assert.True(caller.Join(TimeSpan.FromSeconds(30)), "the connect did not return");
+            Assert.False(connected);
+            Assert.NotNull(_mailer.GetErrorMessage);
+        }
+
+        /// <summary>
+        /// A UI thread's context: what is posted to it waits until the thread is free, which a
+        /// blocked call never makes it.
+        /// </summary>
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
+        }
+
         private string WriteFile()
         {
             string file = Path.Combine(_folder, "source.bin");
@@ -179,6 +206,9 @@ namespace GalvaLor.Tests
 
         private void AssertPickedUpWithOneAttachment(string file)
         {
+            // The attachment file is closed again once the send returns.
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
             string eml = Assert.Single(Directory.GetFiles(_folder, "*.eml"));
             using (var message = MimeMessage.Load(eml))
             {

@@ -130,7 +130,9 @@ namespace GalvaLor
             {
                 // Only this host, compared case-insensitively, takes the OAuth2 path. Every other
                 // host uses password sign-in, and authentication is skipped when userName is
-                // blank.
+                // blank. A client from an earlier call is disconnected and released first.
+                DisconnectServer();
+                _smtpClient?.Dispose();
                 if (!host.Equals("smtp.office365.com", StringComparison.CurrentCultureIgnoreCase))
                 {
                     _smtpClient = new SmtpClient { ServerCertificateValidationCallback = (sender, certificate, chain, errors) => ValidateServerCertificate(sender, certificate, chain, errors), SslProtocols = SslProtocols.Tls13 | SslProtocols.Tls12 };
@@ -141,9 +143,10 @@ namespace GalvaLor
                 }
 
                 // .Result blocks until sign-in finishes, which can include an interactive prompt.
-                // Failures arrive wrapped in AggregateException and are handled by that catch
-                // below.
-                var authenticationResult = GetAuthTokenAsync(userName).Result;
+                // The sign-in runs on the thread pool, so its awaits never wait for the caller's
+                // blocked synchronization context. Failures arrive wrapped in AggregateException
+                // and are handled by that catch below.
+                var authenticationResult = Task.Run(() => GetAuthTokenAsync(userName)).Result;
 
                 if (authenticationResult == null)
                 {
@@ -387,9 +390,12 @@ namespace GalvaLor
         {
             bool returnValue = true;
             // This is really needed for MailKit to correctly use Microsoft Oauth2! I hate that
+            // The handler is detached first, so repeated sends keep one subscription.
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
-            var message = new MimeMessage();
+            // Disposing the message closes the attachment files it opened.
+            using var message = new MimeMessage();
             message.From.Add(new MailboxAddress(_fromDisplayName, _fromEmail));
             // A null toEmail throws out of this method. It is not recorded in the error message.
             if (toEmail == null) throw new ArgumentNullException(nameof(toEmail));
@@ -459,7 +465,8 @@ namespace GalvaLor
             IReadOnlyCollection<Attachment> attachments)
         {
             bool returnValue = true;
-            var message = new MimeMessage();
+            // Disposing the message closes the attachment files it opened.
+            using var message = new MimeMessage();
             message.From.Add(new MailboxAddress(_fromDisplayName, _fromEmail));
             if (toEmail == null) throw new ArgumentNullException(nameof(toEmail));
 
@@ -531,10 +538,12 @@ namespace GalvaLor
                     continue;
                 }
 
+                bool created = false;
                 try
                 {
                     using (var stream = new FileStream(destination, FileMode.CreateNew))
                     {
+                        created = true;
                         message.WriteTo(stream);
                         returnValue = true;
                         break;
@@ -542,9 +551,16 @@ namespace GalvaLor
                 }
                 catch (IOException)
                 {
-                    // An existing file means a name collision, so the loop retries. Any other I/O
-                    // failure, such as a missing folder, returns false without setting the error
-                    // message.
+                    // A file this call created holds a partial message, so it is removed. Otherwise
+                    // an existing file means a name collision, so the loop retries. Any other I/O
+                    // failure, such as a missing folder or a failed write, returns false without
+                    // setting the error message.
+                    if (created)
+                    {
+                        File.Delete(destination);
+                        return false;
+                    }
+
                     if (!File.Exists(destination))
                     {
                         return false;
