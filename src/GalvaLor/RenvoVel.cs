@@ -388,10 +388,9 @@ namespace GalvaLor
 
         public bool SendMailWithAttachments(string toEmail, string subject, string body, object[] attachments)
         {
-            bool returnValue = true;
-            // This is really needed for MailKit to correctly use Microsoft Oauth2! I hate that
             // The handler is detached first, so repeated sends keep one subscription.
             AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+            // This is really needed for MailKit to correctly use Microsoft Oauth2! I hate that
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
             // Disposing the message closes the attachment files it opened.
@@ -454,7 +453,7 @@ namespace GalvaLor
 
             // Reached only when the delivery method is neither of the two above, and then it
             // returns true without sending.
-            return returnValue;
+            return true;
         }
 
         /// <summary>
@@ -464,7 +463,6 @@ namespace GalvaLor
         public bool SendMailWithAttachmentsSE(string toEmail, string subject, string body,
             IReadOnlyCollection<Attachment> attachments)
         {
-            bool returnValue = true;
             // Disposing the message closes the attachment files it opened.
             using var message = new MimeMessage();
             message.From.Add(new MailboxAddress(_fromDisplayName, _fromEmail));
@@ -518,21 +516,19 @@ namespace GalvaLor
                 return SendToSmtpServer(message);
             }
 
-            return returnValue;
+            return true;
         }
 
         private static bool SendToPickupDirectory(MimeMessage message, string pickupDirectory)
         {
-            bool returnValue;
             // Do local SMTP pickup for later examination or re-send
             string destination;
             // This loops until a file with a fresh GUID name is written. CreateNew fails when the
             // name appeared after the Exists check, and the catch then retries with a new name.
             while (true)
             {
-                string path = pickupDirectory;
                 var guid = Guid.NewGuid();
-                destination = Path.Combine(path, guid + ".eml");
+                destination = Path.Combine(pickupDirectory, guid + ".eml");
                 if (File.Exists(destination))
                 {
                     continue;
@@ -545,8 +541,7 @@ namespace GalvaLor
                     {
                         created = true;
                         message.WriteTo(stream);
-                        returnValue = true;
-                        break;
+                        return true;
                     }
                 }
                 catch (IOException)
@@ -567,8 +562,6 @@ namespace GalvaLor
                     }
                 }
             }
-
-            return returnValue;
         }
 
         private bool SendToSmtpServer(MimeMessage message)
